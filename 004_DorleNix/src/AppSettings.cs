@@ -11,6 +11,12 @@ namespace DorleNix
         public string LogDirectory { get; set; }
         public string RulesDescriptionPath { get; set; }
         public string Name { get; set; }
+        /// <summary>
+        /// The SMTP server that auto actions send their mail through, and the sender address.
+        /// </summary>
+        public string SmtpServer { get; set; } = "localhost";
+        public int SmtpPort { get; set; } = 25;
+        public string SmtpSender { get; set; }
 
         private Random _rnd;
 
@@ -55,6 +61,11 @@ namespace DorleNix
         public string GetTempFileName(string name)
         {
             return String.Format("{0}{1}{2}-{3}", DataDirectory, string.IsNullOrEmpty(DataDirectory) ? "" : "/", _rnd.Next(), name);
+        }
+
+        public string GetCitiesCoordinatesFileName()
+        {
+            return Path.Combine(BinDirectory, "cities.txt");
         }
 
         public string GetRulesDescriptionPath()

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using PelsaLia;
+using DorleNix;
 using Background;
 using Elratra.Infrastructure;
 using Elratra.Utils; //db geo city coordinates

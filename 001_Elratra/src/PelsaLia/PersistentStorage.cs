@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using DorleNix;
+using Elratra;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;

@@ -24,6 +24,9 @@ namespace PelsaLia
     public enum SensorOptions
     {
         RUNNING = (1 << 0),
-        CUSTOM_RULES = (1 << 1)
+        CUSTOM_RULES = (1 << 1),
+        // The names SensorClient uses for the same two flags.
+        SNORT_ENABLED = RUNNING,
+        SNORT_CONFIG_SENSORWORK = CUSTOM_RULES
     }
 }

@@ -1,0 +1,11 @@
+using Microsoft.AspNetCore.Identity;
+
+namespace PelsaLia
+{
+    /// <summary>
+    /// A user of the web console, stored by ASP.NET Core Identity.
+    /// </summary>
+    public class ApplicationUser : IdentityUser
+    {
+    }
+}
