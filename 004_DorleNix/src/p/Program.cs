@@ -23,7 +23,7 @@ namespace p
 
             var config = builder.Build();
             License l = new License(DateTimeOffset.Now, new Version(1, 0, 0), "./welvalia.license");
-            SensorHost sensor = new SensorHost(l, config, loggerFactory);
+            SensorHost sensor = new SensorHost(l, config.GetSection("App"), loggerFactory);
 
             sensor.Start();
             sensor.Wait();
