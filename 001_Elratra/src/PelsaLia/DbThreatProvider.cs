@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 
 namespace PelsaLia {
@@ -26,9 +27,9 @@ namespace PelsaLia {
     /// <param name="sinceTimestamp">Only threats after this time are counted</param>
     public int Count(Filter filter, ulong sinceTimestamp) {
       var items = JArray.Parse(filter.Value);
-      return (from t in dbContext.Threats
-              where t.Timestamp > sinceTimestamp
-              select t).AsEnumerable().Count(t => Matches(items, t));
+      // SQLite compares the stored timestamps itself; EF can't translate a ulong comparison.
+      return dbContext.Threats.FromSql($"SELECT * FROM Events0 WHERE Timestamp > {(long)sinceTimestamp}")
+        .AsEnumerable().Count(t => Matches(items, t));
     }
 
     /// <summary>
