@@ -89,6 +89,7 @@ namespace Background
                 var threats = new DbThreatProvider(db);
                 var filters = new DbFilterProvider(db);
                 var log = new DbLogProvider(db);
+                var mail = new AuthMessageSender(_settings);
 
                 foreach (AutoAction action in new DbAutoActionProvider(db, threats).GetAll())
                 {
@@ -118,7 +119,7 @@ namespace Background
                     {
                         foreach (string email in (action.Emails ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            new AuthMessageSender(_settings).SendEmailAsync(email, "Auto action: " + action.Name, message).Wait();
+                            mail.SendEmailAsync(email, "Auto action: " + action.Name, message).Wait();
                         }
                         if (!string.IsNullOrEmpty(action.Command))
                         {
