@@ -287,9 +287,8 @@ namespace DorleNix
                     index++;
                     sensor.IP = reader.GetString(index);
                     index++;
-                    // GetInt16 throws if the stored port is above 32767; ports in 32768-65535 come
-                    // back through the ushort cast.
-                    sensor.Port = (ushort)reader.GetInt16(index); 
+                    // Read as Int32 so that ports in 32768-65535 fit before the ushort cast.
+                    sensor.Port = (ushort)reader.GetInt32(index); 
                     index++;
                     sensor.Interface = reader.GetString(index);
                     index++;

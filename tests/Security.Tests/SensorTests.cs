@@ -38,6 +38,8 @@ namespace Security.Tests
             {
                 var first = TestUtil.AddSensor(db, "first");
                 var second = TestUtil.AddSensor(db, "second");
+                second.Port = 40000;
+                db.SaveChanges();
                 var logs = new LogCollector();
                 var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["DataDirectory"] = folder }).Build();
                 var host = new SensorHost(new License(DateTimeOffset.Now, new Version(1, 7, 2), Path.Combine(folder, "welvalia.license")), config, LoggerFactory.Create(b => b.AddProvider(logs)));
