@@ -39,15 +39,23 @@ namespace PelsaLia
                         sensorInfo = sensorHost.GetInformation(sId);
                     }
 
-                    string data = JsonConvert.SerializeObject(new {
-                        usage = sensorInfo.CpuUsage
-                    });
+                    string data = JsonConvert.SerializeObject(Sample(sensorInfo));
 
                     await outSocket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(data)), WebSocketMessageType.Text, true, CancellationToken.None);
                     Thread.Sleep(deltaTimeMs);
                 }
             }
             catch { }
+        }
+
+        /// <summary>
+        /// The values sent for one sample; the other monitors send their own through the same loop.
+        /// </summary>
+        protected virtual object Sample(SensorInfo sensorInfo)
+        {
+            return new {
+                usage = sensorInfo.CpuUsage
+            };
         }
     }
 }

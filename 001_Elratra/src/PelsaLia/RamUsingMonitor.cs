@@ -1,53 +1,22 @@
-using Newtonsoft.Json;
 using DorleNix;
-using System;
 using System.Net.WebSockets;
-using System.Text;
-using System.Threading;
 
 namespace PelsaLia
 {
-    public class RamUsingMonitor
+    /// <summary>
+    /// Sends the sensor's memory usage once a second through CpuUsingMonitor's loop.
+    /// </summary>
+    public class RamUsingMonitor : CpuUsingMonitor
     {
-        private WebSocket outSocket;
-        private SensorHost sensorHost;
-        private uint sId;
-
-        public RamUsingMonitor(WebSocket outSocket, SensorHost sensorHost, uint sensorId)
+        public RamUsingMonitor(WebSocket outSocket, SensorHost sensorHost, uint sensorId) : base(outSocket, sensorHost, sensorId)
         {
-            this.outSocket = outSocket;
-            this.sensorHost = sensorHost;
-            this.sId = sensorId;
         }
 
-        /// <summary>
-        /// Sends the sensor's memory usage once a second until the socket closes or a read fails;
-        /// a sensor id of 0 selects the first sensor.
-        /// </summary>
-        public async void RunAsync()
+        protected override object Sample(SensorInfo sensorInfo)
         {
-            try
-            {
-                int deltaTimeMs = 1000;
-
-                while (outSocket.State == WebSocketState.Open)
-                {
-                    SensorInfo sensorInfo;
-                    if (sId == 0) {
-                        sensorInfo = sensorHost.GetFirstSensorInformation();
-                    } else {
-                        sensorInfo = sensorHost.GetInformation(sId);
-                    }
-
-                    string data = JsonConvert.SerializeObject(new {
-                        usage = sensorInfo.MemUsage
-                    });
-
-                    await outSocket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(data)), WebSocketMessageType.Text, true, CancellationToken.None);
-                    Thread.Sleep(deltaTimeMs);
-                }
-            }
-            catch { }
+            return new {
+                usage = sensorInfo.MemUsage
+            };
         }
     }
 }
