@@ -17,6 +17,10 @@ namespace DorleNix
         public string SmtpServer { get; set; } = "localhost";
         public int SmtpPort { get; set; } = 25;
         public string SmtpSender { get; set; }
+        /// <summary>
+        /// The password the web console gives the built-in user admin when it creates that user.
+        /// </summary>
+        public string AdminPassword { get; set; }
 
         private Random _rnd;
 

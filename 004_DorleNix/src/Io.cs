@@ -24,6 +24,8 @@ namespace DorleNix
         {
             int length = Read7BitEncodedInt();
             byte[] result = ReadBytes(length);
+            if (result.Length < length)
+                throw new EndOfStreamException();
 
             return result;
         }

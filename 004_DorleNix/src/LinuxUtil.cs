@@ -4,25 +4,26 @@ using System.Diagnostics;
 namespace DorleNix {
     public static class LinuxUtil {
         /// <summary>
-        /// Runs a program without a shell and returns its exit code. stdout is read fully before
-        /// stderr, so a child that writes more stderr than the pipe can hold before it closes
-        /// stdout can deadlock.
+        /// Runs a program without a shell and returns its exit code. stderr is read while stdout
+        /// is, so a child that fills either pipe does not block.
         /// </summary>
         public static int Exec(string command, string arguments, out string output, out string error)
         {
-            Process proc = Process.Start(new ProcessStartInfo()
+            using (Process proc = Process.Start(new ProcessStartInfo()
             {
                 FileName = command,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 Arguments = arguments
-            });
-        
-            output = proc.StandardOutput.ReadToEnd();
-            error = proc.StandardError.ReadToEnd();
-            proc.WaitForExit();
-            return proc.ExitCode;
+            }))
+            {
+                var errorTask = proc.StandardError.ReadToEndAsync();
+                output = proc.StandardOutput.ReadToEnd();
+                error = errorTask.Result;
+                proc.WaitForExit();
+                return proc.ExitCode;
+            }
         }
         
         /// <summary>

@@ -112,7 +112,9 @@ namespace DorleNix
 
                 if(errorCode == SocketError.TimedOut)
                 {
-                    if (!blocked)
+                    // A non-blocking read gives up only while nothing has arrived; once part of
+                    // the data is in, it waits for the rest.
+                    if (!blocked && readed == 0)
                         return readed;
 
                     continue;
@@ -147,9 +149,9 @@ namespace DorleNix
         public void WriteData(byte[] bytes, int offset, int count)
         {
             int off = offset; 
-            while(off < count)
+            while(off < offset + count)
             {
-                off += _connection.Send(bytes, off, count - off, SocketFlags.None);
+                off += _connection.Send(bytes, off, offset + count - off, SocketFlags.None);
             }
         }
 

@@ -28,7 +28,7 @@ namespace DorleNix
 		/// <summary>
 		/// Pending callers are matched to answers purely by order: each Answer read in the main
 		/// loop completes the oldest queued task, so requests and their completions must always be
-		/// enqueued in the same order.
+		/// enqueued in the same order: each pair is enqueued under a lock on _requests.
 		/// </summary>
 		private ConcurrentQueue<TaskCompletionSource<SensorResult>> _responses = new ConcurrentQueue<TaskCompletionSource<SensorResult>>();
 		private ConcurrentQueue<CommandEvent> _events;
@@ -83,8 +83,7 @@ namespace DorleNix
 
 		/// <summary>
 		/// Only queues the request; the worker thread writes it, and the returned task completes
-		/// when the next Answer arrives. If the link drops first, the task is never completed by
-		/// this class.
+		/// when the next Answer arrives. If the link drops first, the task completes as failed.
 		/// </summary>
 		public Task<SensorResult> StartIDS()
 		{
@@ -96,9 +95,12 @@ namespace DorleNix
 			_info.IdsState = "starting";
 			var cmd = new CommandIdsAction();
 			cmd.Action = IdsAction.START;
-			_requests.Enqueue(cmd);
 			var task = new TaskCompletionSource<SensorResult>();
-			_responses.Enqueue(task);
+			lock (_requests)
+			{
+				_requests.Enqueue(cmd);
+				_responses.Enqueue(task);
+			}
 
 			return task.Task;
 		}
@@ -113,9 +115,12 @@ namespace DorleNix
 			_info.IdsState = "stopping";
 			var cmd = new CommandIdsAction();
 			cmd.Action = IdsAction.STOP;
-			_requests.Enqueue(cmd);
 			var task = new TaskCompletionSource<SensorResult>();
-			_responses.Enqueue(task);
+			lock (_requests)
+			{
+				_requests.Enqueue(cmd);
+				_responses.Enqueue(task);
+			}
 
 			return task.Task;
 		}
@@ -129,9 +134,12 @@ namespace DorleNix
 
 			var cmd = new CommandIdsAction();
 			cmd.Action = IdsAction.RELOAD_CONFIG;
-			_requests.Enqueue(cmd);
 			var task = new TaskCompletionSource<SensorResult>();
-			_responses.Enqueue(task);
+			lock (_requests)
+			{
+				_requests.Enqueue(cmd);
+				_responses.Enqueue(task);
+			}
 
 			return task.Task;
 		}
@@ -315,8 +323,14 @@ namespace DorleNix
 								_log.LogDebug("Sending tar of configs: {0} {1} {2} {3}", config_timestamp == null ? "load" : "update", _host.Settings.GetSensorDirectory(), _dbSensor.Id, localpath);
 								LinuxUtil.Exec(tarconfigua, $"{(config_timestamp == null ? "load" : "update")} {_host.Settings.GetSensorDirectory()} {_dbSensor.Id} {localpath}", out string stdout);
 
-								SendFile(localpath, "/", CommandFile.FLAGS.TGZ);
-								File.Delete(localpath);
+								try
+								{
+									SendFile(localpath, "/", CommandFile.FLAGS.TGZ);
+								}
+								finally
+								{
+									File.Delete(localpath);
+								}
 
 								// The sensor answers only after the whole archive has arrived, so
 								// the reply is read after the data, not after the file header.
@@ -354,8 +368,14 @@ namespace DorleNix
 									_dbSensor.Policy, _dbSensor.PolicyOrigin, _info.OperatingSystem, _info.OperatingSystemVersion, _info.Ids, _info.IdsVersion,
 									localpath), out string stdout);
 
-								SendFile(localpath, "/rules", CommandFile.FLAGS.TGZ);
-								File.Delete(localpath);
+								try
+								{
+									SendFile(localpath, "/rules", CommandFile.FLAGS.TGZ);
+								}
+								finally
+								{
+									File.Delete(localpath);
+								}
 
 								cmd = _proto.Read();
 								if (!(cmd is Answer rca))
@@ -586,6 +606,16 @@ namespace DorleNix
 					{
 						_connection.Dispose();
 						_connection = null;
+						// Requests not yet answered on this connection fail, so that no answer on the
+						// next one completes them.
+						lock (_requests)
+						{
+							while (_requests.TryDequeue(out Command _)) { }
+							while (_responses.TryDequeue(out TaskCompletionSource<SensorResult> pending))
+							{
+								pending.SetResult(new SensorResult() { Success = false, Error = "Sensor is not connected" });
+							}
+						}
 					}
 				}
 			}
@@ -621,11 +651,11 @@ namespace DorleNix
 			if (prev.Timestamp != DateTime.MinValue)
 			{
 				// Byte delta times 8 over the interval gives bits per second, e.g. 250000 bytes
-				// over 2000 ms gives 1000000.
+				// over 2000 ms gives 1000000; packet deltas give packets per second.
 				_info.IFRecvBitesPerSecond = Math.Round((_info.IFRecvBytes - prev.IFRecvBytes) * 8.0 * 1000 / _info.Interval.TotalMilliseconds, 3);
-				_info.IFRecvPacketsPerSecond = Math.Round((_info.IFRecvPackets - prev.IFRecvPackets) * 8.0 * 1000 / _info.Interval.TotalMilliseconds, 3);
+				_info.IFRecvPacketsPerSecond = Math.Round((_info.IFRecvPackets - prev.IFRecvPackets) * 1000.0 / _info.Interval.TotalMilliseconds, 3);
 				_info.IFSendBitesPerSecond = Math.Round((_info.IFSendBytes - prev.IFSendBytes) * 8.0 * 1000 / _info.Interval.TotalMilliseconds, 3);
-				_info.IFSendPacketsPerSecond = Math.Round((_info.IFSendPackets - prev.IFSendPackets) * 8.0 * 1000 / _info.Interval.TotalMilliseconds, 3);
+				_info.IFSendPacketsPerSecond = Math.Round((_info.IFSendPackets - prev.IFSendPackets) * 1000.0 / _info.Interval.TotalMilliseconds, 3);
 			}
 			else
 			{

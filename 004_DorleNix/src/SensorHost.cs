@@ -151,9 +151,15 @@ namespace DorleNix
                 throw new SensorNotFoundException();
             }
 
-            // Another thread can empty the dictionary after the count check; FirstOrDefault would
-            // then return a default pair with a null Value.
-            return _sensors.FirstOrDefault().Value.GetInformation();
+            // Another thread can empty the dictionary after the count check; FirstOrDefault then
+            // returns a default pair with a null Value.
+            SensorClient client = _sensors.FirstOrDefault().Value;
+            if(client == null)
+            {
+                throw new SensorNotFoundException();
+            }
+
+            return client.GetInformation();
         }
         
         /// <summary>
@@ -191,9 +197,8 @@ namespace DorleNix
             _dbConnection.Open();
             SqliteCommand dbChecker = _dbConnection.CreateCommand();
             dbChecker.CommandText = "SELECT count(name) FROM sqlite_master WHERE type='table' AND name='Sensors0';";
-            // Waits until the Sensors0 table exists. This loop does not check _doExit, so Finish
-            // blocks until the table appears.
-            while (true)
+            // Waits until the Sensors0 table exists or Finish is called.
+            while (_doExit == false)
             {
                 object result = dbChecker.ExecuteScalar();
                 // count() returns a long, so the unboxing cast must be to long.
@@ -212,11 +217,18 @@ namespace DorleNix
             {
                 DateTime now = DateTime.Now;
                 // The license and sensor list are checked at most once every 2 seconds. An
-                // exception thrown here ends the thread, because it is outside the try block.
+                // exception thrown here is logged, and the check runs again 2 seconds later.
                 if(now - _lastTimeCheckNewSensors > new TimeSpan(0, 0, 2))
                 {
-                    _license.Check();
-                    CheckNewSensor();
+                    try
+                    {
+                        _license.Check();
+                        CheckNewSensor();
+                    }
+                    catch(Exception ex)
+                    {
+                        _log.LogError(1, ex, ex.Message);
+                    }
                     _lastTimeCheckNewSensors = now;
                 }
                 
@@ -396,8 +408,9 @@ namespace DorleNix
         }
         
         /// <summary>
-        /// Drains the whole queue in one transaction and saves the last log position seen for each
-        /// sensor. Either every row is committed or none is.
+        /// Writes the queued events in one transaction and saves the last log position seen for
+        /// each sensor. Either every row is committed or none is; the events leave the queue only
+        /// once committed.
         /// </summary>
         private void ProcessEvents()
         {            
@@ -511,8 +524,8 @@ namespace DorleNix
                 Dictionary<uint, CommandEvent> sensorStateDict = new Dictionary<uint, CommandEvent>(100);
             
                 int cnt = 0;
-                CommandEvent commandEvent;
-                while(_events.TryDequeue(out commandEvent))
+                // Enumerating the queue does not take the events out of it.
+                foreach(CommandEvent commandEvent in _events)
                 {
                     sensorStateDict[commandEvent.SensorId] = commandEvent;
                     
@@ -583,14 +596,19 @@ namespace DorleNix
                 }
                 
                 transaction.Commit();
+                // Only this thread dequeues, so the first cnt events are the ones written.
+                for(int i = 0; i < cnt; i++)
+                {
+                    _events.TryDequeue(out _);
+                }
                 
                 _log.LogDebug("Insert {0} events in one transactions", cnt);
             } catch(Exception ex)
             {
                 _log.LogError(1, ex, ex.Message);
             
-                // Events already dequeued are not put back, so a failed batch is lost. The saved
-                // log positions also stay unchanged.
+                // The events stay queued and are written on a later pass; the saved log positions
+                // also stay unchanged.
                 transaction.Rollback();
             }
         }

@@ -8,8 +8,10 @@ using System.Text;
 using System.Threading;
 using Elratra;
 using FennoTia;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
+using PelsaLia;
 using Xunit;
 
 namespace Security.Tests
@@ -20,6 +22,21 @@ namespace Security.Tests
         public void Version_PrintsTheVersion()
         {
             Assert.Equal("Version: 1.7.2" + Environment.NewLine, TestUtil.Capture(() => App.Main(new[] { "--version" })));
+        }
+
+        [Fact]
+        public void Start_WithABrokenSettingsFile_PrintsTheErrorAndExitsWithOne()
+        {
+            string folder = TestUtil.TempDir();
+            File.WriteAllText(Path.Combine(folder, "appsettings.json"), "{");
+
+            using (var start = TestUtil.StartConsole(folder))
+            {
+                string output = start.StandardOutput.ReadToEnd();
+                start.WaitForExit();
+                Assert.Equal(1, start.ExitCode);
+                Assert.Contains("Could not parse the JSON file.", output);
+            }
         }
 
         [Fact]
@@ -67,6 +84,8 @@ namespace Security.Tests
         public void Serve_SeedsOnceLogsAndSendsSensorSamplesOverWebSockets()
         {
             string folder = TestUtil.StartFolder();
+            string settings = Path.Combine(folder, "appsettings.json");
+            File.WriteAllText(settings, File.ReadAllText(settings).Replace("\"123456\"", "\"other password\""));
             uint sensorId;
             using (var db = TestUtil.MigratedDb(folder))
             {
@@ -115,6 +134,7 @@ namespace Security.Tests
                 var admin = db.Users.Single();
                 Assert.Equal("admin", admin.UserName);
                 Assert.Equal(3, db.UserRoles.Count(r => r.UserId == admin.Id));
+                Assert.Equal(PasswordVerificationResult.Success, new PasswordHasher<ApplicationUser>().VerifyHashedPassword(admin, admin.PasswordHash, "other password"));
                 Assert.Equal(4, db.Filters.Count());
                 Assert.Equal("US", db.GeoSettings.Single().GeoCountry);
             }

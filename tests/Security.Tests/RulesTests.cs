@@ -22,9 +22,12 @@ namespace Security.Tests
                 filters.Create(new Filter { Name = "a", Value = "[]" });
 
                 Assert.Equal(new[] { "a", "b" }, filters.GetAll().Select(f => f.Name));
+                ulong before = (ulong)DateTimeOffset.Now.ToUnixTimeSeconds();
                 filters.Update(new Filter { Id = id, Name = "c", Value = "[1]", Description = "d", SerializedObject = "o" });
+                db.ChangeTracker.Clear();
                 Filter updated = filters.GetById((int)id);
-                Assert.Equal(("c", "[1]", "d", "o", 5ul), (updated.Name, updated.Value, updated.Description, updated.SerializedObject, updated.Timestamp));
+                Assert.Equal(("c", "[1]", "d", "o"), (updated.Name, updated.Value, updated.Description, updated.SerializedObject));
+                Assert.InRange(updated.Timestamp, before, (ulong)DateTimeOffset.Now.ToUnixTimeSeconds());
                 Assert.Equal("No such filter (ID: 99).", Assert.Throws<Exception>(() => filters.Update(new Filter { Id = 99 })).Message);
 
                 filters.Delete(updated);

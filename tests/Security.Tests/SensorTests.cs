@@ -4,13 +4,18 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using DorleNix;
 using FennoTia;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace Security.Tests
@@ -77,6 +82,45 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void SensorHost_KeepsItsLoopAndQueuedEventsThroughADatabaseError()
+        {
+            string folder = TestUtil.TempDir();
+            using (var db = TestUtil.MigratedDb(folder))
+            {
+                var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["DataDirectory"] = folder }).Build();
+                var host = new SensorHost(new License(DateTimeOffset.Now, new Version(1, 7, 2), Path.Combine(folder, "welvalia.license")), config, NullLoggerFactory.Instance);
+                var events = (ConcurrentQueue<CommandEvent>)typeof(SensorHost).GetField("_events", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host);
+                events.Enqueue(new CommandEvent { SensorId = 1, Group = "g", Message = "m", MacSource = PhysicalAddress.None, MacDestination = PhysicalAddress.None, IPSource = IPAddress.Loopback, IPDestination = IPAddress.Loopback });
+                db.Database.ExecuteSqlRaw("ALTER TABLE Policies0 RENAME TO PoliciesAway; ALTER TABLE Events0 RENAME TO EventsAway;");
+
+                host.Start();
+                try
+                {
+                    Thread.Sleep(2000);
+                    db.Database.ExecuteSqlRaw("ALTER TABLE PoliciesAway RENAME TO Policies0; ALTER TABLE EventsAway RENAME TO Events0;");
+                    var sensor = TestUtil.AddSensor(db, "later");
+                    TestUtil.WaitFor(() => host.IsSensorKnown(sensor.Id) && db.Threats.Count() == 1);
+                }
+                finally
+                {
+                    host.Finish();
+                }
+            }
+        }
+
+        [Fact]
+        public void SensorClient_TurnsTwoStatsIntoBitsAndPacketsPerSecond()
+        {
+            var client = new SensorClient(null, new DbSensor(), new ConcurrentQueue<CommandEvent>(), NullLoggerFactory.Instance);
+            MethodInfo onStats = typeof(SensorClient).GetMethod("onStats", BindingFlags.NonPublic | BindingFlags.Instance);
+            onStats.Invoke(client, new object[] { new CommandStats { Timestamp = 1700000000000000, IFRecvBytes = 1000, IFRecvPackets = 10, IFSendBytes = 0, IFSendPackets = 0 } });
+            onStats.Invoke(client, new object[] { new CommandStats { Timestamp = 1700000002000000, IFRecvBytes = 251000, IFRecvPackets = 210, IFSendBytes = 500, IFSendPackets = 4 } });
+
+            SensorInfo info = client.GetInformation();
+            Assert.Equal((1000000.0, 100.0, 2000.0, 2.0), (info.IFRecvBitesPerSecond, info.IFRecvPacketsPerSecond, info.IFSendBitesPerSecond, info.IFSendPacketsPerSecond));
+        }
+
+        [Fact]
         public void Scripts_PackTheFolderOfTheGivenSensorAndPolicy()
         {
             string folder = TestUtil.TempDir();
@@ -105,6 +149,7 @@ namespace Security.Tests
             listener.Start();
             var sensor = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             sensor.Connect((IPEndPoint)listener.LocalEndpoint);
+            sensor.ReceiveTimeout = 5000;
             Socket host = listener.AcceptSocket();
             listener.Stop();
             return (new Protocol(host, NullLoggerFactory.Instance), sensor);
@@ -155,6 +200,9 @@ namespace Security.Tests
                 protocol.Write(command);
                 Assert.Equal(Frame(command.Id, body), Receive(sensor, 4 + body.Length));
             }
+
+            protocol.WriteData(new byte[] { 1, 2, 3, 4, 5 }, 2, 3);
+            Assert.Equal(new byte[] { 3, 4, 5 }, Receive(sensor, 3));
         }
 
         [Fact]
@@ -162,6 +210,14 @@ namespace Security.Tests
         {
             var (protocol, sensor) = Connect();
             Assert.Null(protocol.ReadNonBlock());
+
+            // A header split by more than the non-blocking wait is read whole.
+            byte[] split = Frame(Command.ANSWER | CommandIdsAction.ID, Bytes(w => { w.Write((byte)0); w.Write("ok"); }));
+            sensor.Send(split, 0, 2, SocketFlags.None);
+            Task<Command> read = Task.Run(() => protocol.ReadNonBlock());
+            Thread.Sleep(600);
+            sensor.Send(split, 2, split.Length - 2, SocketFlags.None);
+            Assert.Equal("ok", Assert.IsType<Answer>(read.Result).Message);
 
             sensor.Send(Frame(Command.ANSWER | CommandHello.ID, Bytes(w => { w.Write((byte)0); w.Write(""); w.Write(1u); w.Write("osname: linux\n"); })));
             var hello = Assert.IsType<AnswerHello>(protocol.Read());

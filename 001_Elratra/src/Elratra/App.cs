@@ -193,7 +193,8 @@ namespace Elratra
             }
             catch (Exception e)
             {
-                Console.WriteLine(e.StackTrace.ToString());
+                Console.WriteLine(e.ToString());
+                Environment.ExitCode = 1;
             }
             finally
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using PelsaLia;
@@ -28,7 +29,7 @@ namespace Elratra
 {
 	public class Startup
 	{
-        ConcurrentQueue<WebSocket> networkMonitorConnections;
+        ConcurrentDictionary<WebSocket, byte> networkMonitorConnections;
 
 		public Startup(IConfiguration configuration)
 		{
@@ -65,7 +66,7 @@ namespace Elratra
 
         public void Configure(IApplicationBuilder app, IHostingEnvironment env, ILoggerFactory loggerFactory, AppSettings conf)
         {
-            networkMonitorConnections = new ConcurrentQueue<WebSocket>();
+            networkMonitorConnections = new ConcurrentDictionary<WebSocket, byte>();
 
             if (env.IsDevelopment())
             {
@@ -86,19 +87,20 @@ namespace Elratra
                     WebSocket ws = await http.WebSockets.AcceptWebSocketAsync();
                     if (http.Request.Path == "/ws/NetworkMonitor" && http.Request.Query.ContainsKey("sid"))
                     {
-                        networkMonitorConnections.Enqueue(ws);
+                        networkMonitorConnections.TryAdd(ws, 0);
                         NetworkActivityMonitor monitor = new NetworkActivityMonitor(ws, App.SensorHost, uint.Parse(http.Request.Query["sid"]));
-                        monitor.RunAsync();
+                        await monitor.RunAsync();
+                        networkMonitorConnections.TryRemove(ws, out _);
                     }
                     else if (http.Request.Path == "/ws/RamUsing" && http.Request.Query.ContainsKey("sid"))
                     {
                         RamUsingMonitor monitor = new RamUsingMonitor(ws, App.SensorHost, uint.Parse(http.Request.Query["sid"]));
-                        monitor.RunAsync();
+                        await monitor.RunAsync();
                     }
                     else if (http.Request.Path == "/ws/CpuUsing" && http.Request.Query.ContainsKey("sid"))
                     {
                         CpuUsingMonitor monitor = new CpuUsingMonitor(ws, App.SensorHost, uint.Parse(http.Request.Query["sid"]));
-                        monitor.RunAsync();
+                        await monitor.RunAsync();
                     }
                     else
                     {
@@ -126,11 +128,11 @@ namespace Elratra
 
             System.Console.WriteLine("Configure");
 
-            InitializeDatabase(app);
+            InitializeDatabase(app).GetAwaiter().GetResult();
 		}
 
 		#region Database
-		private async void InitializeDatabase(IApplicationBuilder app)
+		private async Task InitializeDatabase(IApplicationBuilder app)
 		{
             using (var serviceScope = app.ApplicationServices.CreateScope())
             {
@@ -161,7 +163,7 @@ namespace Elratra
 						SecurityStamp = Guid.NewGuid().ToString("D")
 					};
 					PasswordHasher<ApplicationUser> pass = new PasswordHasher<ApplicationUser>();
-					adminUser.PasswordHash = pass.HashPassword(adminUser, "123456");
+					adminUser.PasswordHash = pass.HashPassword(adminUser, App.Settings.AdminPassword);
 					var result = await userManager.CreateAsync(adminUser);
 					if (result.Succeeded)
 					{
@@ -208,7 +210,7 @@ namespace Elratra
                 //init geosetings
                 if (!dbContext.GeoSettings.Any())
                 {
-                    dbContext.GeoSettings.Add(new GeoSettings() { GeoCountry = "US", GeoCity = "San Francisco", GeoLatitude = 40000000, GeoLongitude = -40000000 });
+                    dbContext.GeoSettings.Add(new GeoSettings() { GeoCountry = "US", GeoCity = "San Francisco", GeoLatitude = 37774929, GeoLongitude = -122419416 });
                     await dbContext.SaveChangesAsync();
                 }
             }

@@ -4,6 +4,7 @@ using System;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace PelsaLia
 {
@@ -20,7 +21,7 @@ namespace PelsaLia
             this.sId = sensorId;
         }
 
-        public async void RunAsync()
+        public async Task RunAsync()
         {
             try
             {

@@ -40,10 +40,10 @@ namespace PelsaLia {
                      select f).FirstOrDefault();
 
       if (oldItem != null) {
-        filter.Timestamp = (ulong)DateTimeOffset.Now.ToUnixTimeSeconds();
+        oldItem.Timestamp = (ulong)DateTimeOffset.Now.ToUnixTimeSeconds();
 
-        // Only name, description, value and serialised object are copied onto the stored row; its
-        // Timestamp is not among them.
+        // Name, description, value and serialised object are copied onto the stored row, which
+        // takes the time of the update as its Timestamp.
         oldItem.Name = filter.Name;
         oldItem.Description = filter.Description;
         oldItem.Value = filter.Value;

@@ -184,22 +184,27 @@ namespace PelsaLia
             {
                 lock (_knownGroupsLock)
                 {
-                    _knownGroups = new Dictionary<string, string>(300);
-
-                    // Each line is name:description, split at the first colon. Lines with no name
-                    // before a colon are skipped, and a later duplicate name wins.
-                    Regex kgr = new Regex("([^:]+):(.*)", RegexOptions.Compiled | RegexOptions.Singleline);
-                    using (var stream = File.OpenText(App.Settings.GetPolicyDirectory("groups.txt", true)))
+                    if (_knownGroups == null)
                     {
-                        string s;
-                        while ((s = stream.ReadLine()) != null)
+                        var knownGroups = new Dictionary<string, string>(300);
+
+                        // Each line is name:description, split at the first colon. Lines with no name
+                        // before a colon are skipped, and a later duplicate name wins.
+                        Regex kgr = new Regex("([^:]+):(.*)", RegexOptions.Compiled | RegexOptions.Singleline);
+                        using (var stream = File.OpenText(App.Settings.GetPolicyDirectory("groups.txt", true)))
                         {
-                            var m = kgr.Match(s);
-                            if (m.Success)
+                            string s;
+                            while ((s = stream.ReadLine()) != null)
                             {
-                                _knownGroups[m.Groups[1].Value] = m.Groups[2].Value;
+                                var m = kgr.Match(s);
+                                if (m.Success)
+                                {
+                                    knownGroups[m.Groups[1].Value] = m.Groups[2].Value;
+                                }
                             }
                         }
+                        // Published only once filled, so other threads never see a part of it.
+                        _knownGroups = knownGroups;
                     }
                 }
             }
@@ -238,7 +243,7 @@ namespace PelsaLia
         /// contain whitespace.
         /// </summary>
         private static readonly Regex _rx = new Regex(@"id:([^\s]+)\spath:([^\s]+)\sname:([^\s]+)\stype:([^\s]+)\stimestamp:([^\s]+)\scount:([^\s]+)\sactive:([^\s]+)", RegexOptions.Compiled | RegexOptions.Singleline);
-        private static Dictionary<string, string> _knownGroups = null;
+        private static volatile Dictionary<string, string> _knownGroups = null;
         private static object _knownGroupsLock = new object();
     }
 
