@@ -17,7 +17,7 @@ namespace Security.Tests
     static class TestUtil
     {
         public static readonly string RepoRoot = FindRepoRoot();
-        public static readonly string ConsoleFolder = Path.Combine(RepoRoot, "001_Elratra/src/Elratra");
+        public static readonly string ConsoleFolder = Path.Combine(RepoRoot, "Elratra/src/Elratra");
 
         static string FindRepoRoot()
         {
