@@ -63,7 +63,7 @@ namespace DorleNix
 
     public class CommandHello : Command
     {
-        public const int ID = 0x01;
+        public const int ID = HELLO;
         public uint Version = 1;
         public string Prefix;
         public uint SensorId;
@@ -94,7 +94,7 @@ namespace DorleNix
     }
     public class AnswerHello : Answer
     {
-        public const int ID = 0x01;
+        public const int ID = HELLO;
         public uint Version;
         public string Sysinfo;
 
@@ -125,7 +125,7 @@ namespace DorleNix
 
     public class CommandGetValue : Command
     {
-        public const int ID = 0x04;
+        public const int ID = GET_VALUE;
 
         public string[] Names;
 
@@ -156,7 +156,7 @@ namespace DorleNix
 
     public class AnswerGetValue : Answer
     {
-        public const int ID = 0x04;
+        public const int ID = GET_VALUE;
 
         public Dictionary<string, string> KeyValue;
 
@@ -194,7 +194,7 @@ namespace DorleNix
 
     public class CommandSetValue : Command
     {
-        public const int ID = 0x05;
+        public const int ID = SET_VALUE;
 
         public ICollection<KeyValuePair<string, string>> Values;
 
@@ -226,7 +226,7 @@ namespace DorleNix
 
     public class CommandSetup : Command
     {
-        public const int ID = 0x02;
+        public const int ID = SETUP;
 
         public uint StatsPeriod = 0;
         public uint Options = 0;
@@ -275,7 +275,7 @@ namespace DorleNix
 
     public class CommandIdsAction : Command
     {
-        public const int ID = 0x03;
+        public const int ID = IDS_ACTION;
         public IdsAction Action;
 
         public CommandIdsAction() : base(ID)
@@ -308,7 +308,7 @@ namespace DorleNix
         }
 
 
-        public const int ID = 0x8001;
+        public const int ID = EVENT;
 
         public uint SensorId;
         public uint EventId;
@@ -420,7 +420,7 @@ namespace DorleNix
 
     public class CommandPacket : Command
     {
-        public const int ID = 0x8002;
+        public const int ID = PACKET;
 
         public uint SensorId;
         public uint EventId;
@@ -458,7 +458,7 @@ namespace DorleNix
 
     public class CommandFile : Command
     {
-        public const int ID = 0x06;
+        public const int ID = FILE;
 
         [Flags]
         public enum FLAGS
@@ -497,7 +497,7 @@ namespace DorleNix
 
     public class CommandStats : Command
     {
-        public const int ID = 0x8003;
+        public const int ID = STATS;
 
         public uint SensorId;
         public ulong Timestamp;

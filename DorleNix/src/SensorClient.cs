@@ -183,7 +183,7 @@ namespace DorleNix
 			{
 				throw new Exception($"Expected Answer command, but received {cmd.Id}");
 			}
-			if (rca.Status != 0)
+			if (rca.Status != Answer.STATUS_OK)
 			{
 				throw new Exception($"Command {cmd.Id} failed with error: {rca.Message}");
 			}
@@ -243,7 +243,7 @@ namespace DorleNix
 
 							// An error Answer to the hello aborts the attempt with the sensor's
 							// own message before the type check below.
-							if ((rcmd = cmd as Answer) != null && rcmd.Status != 0)
+							if ((rcmd = cmd as Answer) != null && rcmd.Status != Answer.STATUS_OK)
 							{
 								throw new Exception(rcmd.Message);
 							}
@@ -339,7 +339,7 @@ namespace DorleNix
 								{
 									throw new Exception($"Expected Answer command, but received {cmd.Id}");
 								}
-								if (rca.Status != 0)
+								if (rca.Status != Answer.STATUS_OK)
 								{
 									throw new Exception($"File command failed with error: {rca.Message}");
 								}
@@ -382,7 +382,7 @@ namespace DorleNix
 								{
 									throw new Exception($"Expected Answer command, but received {cmd.Id}");
 								}
-								if (rca.Status != 0)
+								if (rca.Status != Answer.STATUS_OK)
 								{
 									throw new Exception($"File command failed with error: {rca.Message}");
 								}
@@ -505,10 +505,10 @@ namespace DorleNix
 							lastrcv = DateTimeOffset.Now;
 							switch (cmd.Id)
 							{
-								case 0x8001:
+								case CommandEvent.ID:
 									onEvent((CommandEvent)cmd);
 									break;
-								case 0x8003:
+								case CommandStats.ID:
 									onStats((CommandStats)cmd);
 									if (_dbSensor.Options.HasFlag(SensorOptions.SNORT_ENABLED))
 									{
@@ -677,7 +677,7 @@ namespace DorleNix
 			}
 			var retval = new SensorResult()
 			{
-				Success = cmd.Status == 0,
+				Success = cmd.Status == Answer.STATUS_OK,
 				Error = cmd.Message
 			};
 			task.SetResult(retval);

@@ -533,10 +533,10 @@ namespace DorleNix
                     // gives "Ethernet/VLAN/IP/TCP". Other protocols end at the IP part.
                     StringBuilder sb = new StringBuilder(100);
                     sb.Append("Ethernet");
-                    if (commandEvent.VlanId != 0) {
+                    if (commandEvent.VlanId != Protocol.VLAN_EMPTY) {
                         sb.Append("/VLAN");
                     }
-                    if (commandEvent.MplsLabel != 0) {
+                    if (commandEvent.MplsLabel != Protocol.MPLS_EMPTY) {
                         sb.Append("/MPLS");
                     }
                     if (commandEvent.IPVer == CommandEvent.IPVersion.IPv4) {
