@@ -31,8 +31,7 @@ namespace DorleNix {
         /// </summary>
         public static void Exec(string command, string arguments, out string output)
         {
-            string error;
-            if(0 != Exec(command, arguments, out output, out error))
+            if(0 != Exec(command, arguments, out output, out string error))
             {
                 throw new Exception(error);
             }

@@ -60,8 +60,7 @@ namespace DorleNix
                 _connection.ReceiveTimeout = 300;
             }
             _memStream.Position = 0;
-            Int32 readed = 0;
-            readed = ReadAll(_readBuffer, 0, 4, false);
+            Int32 readed = ReadAll(_readBuffer, 0, 4, false);
             if (readed == 0)
             {
                 if (blocked)

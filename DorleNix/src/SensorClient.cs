@@ -187,7 +187,7 @@ namespace DorleNix
 			{
 				throw new Exception($"Command {cmd.Id} failed with error: {rca.Message}");
 			}
-			return (TAnswer)rca;
+			return rca;
 		}
 
 		private Answer InvokeCommand(Command cmd)
@@ -217,7 +217,7 @@ namespace DorleNix
 					_info.IdsState = "";
 
 					_connection = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-					_connection.Connect(IPAddress.Parse(_dbSensor.IP), (int)_dbSensor.Port);
+					_connection.Connect(IPAddress.Parse(_dbSensor.IP), _dbSensor.Port);
 
 					_info.State = SensorState.Initing;
 					_proto.Connection = _connection;
@@ -439,7 +439,7 @@ namespace DorleNix
 							// stats arriving well within that window.
 							cmd.StatsPeriod = 2000;
 
-							cmd.Options = ((uint)(int)_dbSensor.Options);
+							cmd.Options = (uint)_dbSensor.Options;
 
 							cmd.HomeNetwork = _dbSensor.HomeNetwork;
 
@@ -675,12 +675,11 @@ namespace DorleNix
 			{
 				return;
 			}
-			var retval = new SensorResult()
+			task.SetResult(new SensorResult()
 			{
 				Success = cmd.Status == Answer.STATUS_OK,
 				Error = cmd.Message
-			};
-			task.SetResult(retval);
+			});
 		}
 	}
 }

@@ -368,7 +368,7 @@ namespace DorleNix
                         }
                                 
                         _log.LogInformation("Found {0} sensor: id {1}, name {2}, ip:port: {3}:{4}, timestamp:pos: {5}:{6}",
-                            client == null ? "new":"edited", sensor.Id, sensor.Name, sensor.IP.ToString(), sensor.Port.ToString(), sensor.LogTimestamp, sensor.LogPos);
+                            client == null ? "new":"edited", sensor.Id, sensor.Name, sensor.IP, sensor.Port.ToString(), sensor.LogTimestamp, sensor.LogPos);
 
                         
                         // The new client starts from the LogTimestamp and LogPos read from the

@@ -81,14 +81,12 @@ namespace PelsaLia
             if (firstSlash == -1 || secondSlash == -1)
                 return new PolicyGroupName();
 
-            var result = new PolicyGroupName
+            return new PolicyGroupName
             {
                 Id = str.Substring(startIndex, firstSlash - startIndex),
                 Path = str.Substring(firstSlash + "/".Length, secondSlash - (firstSlash + "/".Length)),
                 Name = str.Substring(secondSlash + "/".Length, (thirdSlash != -1 ? thirdSlash : str.Length) - (secondSlash + "/".Length))
             };
-
-            return result;
         }
 
         public static PolicyGroupName FromString(string str)
