@@ -318,10 +318,10 @@ namespace DorleNix
 						{
 							if (config_timestamp != _dbSensor.ConfigTimestamp)
 							{
-								string tarconfigua = _host.Settings.GetSensorDirectory("tarconfig.sh", true);
+								string tarConfigScript = _host.Settings.GetSensorDirectory("tarconfig.sh", true);
 								string localpath = _host.Settings.GetTempFileName("tar");
 								_log.LogDebug("Sending tar of configs: {0} {1} {2} {3}", config_timestamp == null ? "load" : "update", _host.Settings.GetSensorDirectory(), _dbSensor.Id, localpath);
-								LinuxUtil.Exec(tarconfigua, $"{(config_timestamp == null ? "load" : "update")} {_host.Settings.GetSensorDirectory()} {_dbSensor.Id} {localpath}", out string stdout);
+								LinuxUtil.Exec(tarConfigScript, $"{(config_timestamp == null ? "load" : "update")} {_host.Settings.GetSensorDirectory()} {_dbSensor.Id} {localpath}", out string stdout);
 
 								try
 								{
@@ -350,7 +350,7 @@ namespace DorleNix
 							// nothing is pushed even when the sensor's values differ.
 							if ((policy != _dbSensor.Policy || policy_timestamp != _dbSensor.PolicyTimestamp) && _dbSensor.PolicyTimestamp != 0)
 							{
-								string tarpolicyua = _host.Settings.GetPolicyDirectory("tarpolicy.sh", true);
+								string tarPolicyScript = _host.Settings.GetPolicyDirectory("tarpolicy.sh", true);
 								string localpath = _host.Settings.GetTempFileName("tar");
 
 								// "update" is chosen only for the same policy whose sensor copy is
@@ -361,7 +361,7 @@ namespace DorleNix
 									_host.Settings.GetPolicyDirectory(),
 									_dbSensor.Policy, _dbSensor.PolicyOrigin, _info.OperatingSystem, _info.OperatingSystemVersion, _info.Ids, _info.IdsVersion,
 									localpath);
-								LinuxUtil.Exec(tarpolicyua,
+								LinuxUtil.Exec(tarPolicyScript,
 									string.Format("{0} {1} {2} {3} {4} {5} {6} {7} {8}",
 									(policy == _dbSensor.Policy && policy_timestamp >= _dbSensor.PolicyOriginTimestamp) ? "update" : "load",
 									_host.Settings.GetPolicyDirectory(),

@@ -22,11 +22,11 @@ namespace p
                 .AddJsonFile("appsettings.json", true, true);
 
             var config = builder.Build();
-            License l = new License(DateTimeOffset.Now, new Version(1, 0, 0), "./welvalia.license");
-            SensorHost sensor = new SensorHost(l, config.GetSection("App"), loggerFactory);
+            License license = new License(DateTimeOffset.Now, new Version(1, 0, 0), "./welvalia.license");
+            SensorHost sensorHost = new SensorHost(license, config.GetSection("App"), loggerFactory);
 
-            sensor.Start();
-            sensor.Wait();
+            sensorHost.Start();
+            sensorHost.Wait();
 
             Console.WriteLine("Sensors stopped");
         }

@@ -46,13 +46,13 @@ namespace Elratra
             try
             {
                 //Version option
-                CommandLine.Parser parser1 = new CommandLine.Parser(with => {
+                CommandLine.Parser parser = new CommandLine.Parser(with => {
                     with.HelpWriter = null;
                     with.AutoHelp = false;
                     with.AutoVersion = false;
                 });
                 ElratraOptions options = new ElratraOptions();
-                parser1.ParseArguments<ElratraOptions>(args).WithParsed<ElratraOptions>(o => {
+                parser.ParseArguments<ElratraOptions>(args).WithParsed<ElratraOptions>(o => {
                     options = o;
                 });
                 if (options.Version)
